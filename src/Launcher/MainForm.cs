@@ -394,6 +394,7 @@ namespace Launcher
             catch (Exception e)
             {
                 Loger.Log("[ERROR] 다운로드 실패: " + e.Message);
+                OnDownloadCompleted(this, new AsyncCompletedEventArgs(e, false, null));
             }
             Loger.Log("BUMP_8_10_10");
         }
@@ -422,6 +423,7 @@ namespace Launcher
                         return;
                     }
 
+                    lastProgressTime = DateTime.Now;
                     downloading = true;
                     MonitorTimeout();
                     break;

@@ -55,6 +55,11 @@ namespace Launcher
             bool isHasNew = await CheckLauncer();
             Loger.Log("BUMP_5");
 
+            if (_versionData.errCode != 0)
+            {
+                return;
+            }
+
             if (isHasNew)
             {
                 Loger.Log("BUMP_6");
@@ -65,7 +70,10 @@ namespace Launcher
             }
 
             Loger.Log("BUMP_8");
-            await DownloadClient();
+            if (!await DownloadClient())
+            {
+                return;
+            }
 
             Loger.Log("BUMP_9");
             downloading = false;
@@ -169,6 +177,7 @@ namespace Launcher
                 {
                     MessageBox.Show(_versionData.errMsg, "Notice");
                     Application.Exit();
+                    return false;
                 }
 
                 Loger.Log("BUMP_4_8");
@@ -194,7 +203,7 @@ namespace Launcher
             Application.Exit();
         }
 
-        private async Task DownloadClient()
+        private async Task<bool> DownloadClient()
         {
             Loger.Log("BUMP_8_1");
             // 클라이언트 버전 확인
@@ -208,7 +217,7 @@ namespace Launcher
                 Loger.Log(string.Format("BUMP_8_4 : {0} / {1} / {2}", data, data.appBundle, _versionData.appBundle));
                 if (data.appBundle >= _versionData.appBundle)
                 {
-                    return;
+                    return true;
                 }
             }
 
@@ -235,24 +244,27 @@ namespace Launcher
 
             Loger.Log("BUMP_8_10");
 
-            await DownloadFileWithProgressAsync(new Uri(_versionData.getCdnUri()), zipPath, Progress, CancellationToken.None);
+            if (!await DownloadFileWithProgressAsync(new Uri(_versionData.getCdnUri()), zipPath, Progress, CancellationToken.None))
+            {
+                return false;
+            }
 
             Loger.Log("BUMP_8_14");
 
-            int num = 0;
-            using (ZipFile zip = new ZipFile(zipPath))
-            {
-                Loger.Log("BUMP_8_15");
-                num = (int)zip.Count;
-                Loger.Log("BUMP_8_16");
-                zip.Close();
-                Loger.Log("BUMP_8_17");
-            }
-                
-
-            Loger.Log("BUMP_8_18");
             try
             {
+                int num = 0;
+                using (ZipFile zip = new ZipFile(zipPath))
+                {
+                    Loger.Log("BUMP_8_15");
+                    num = (int)zip.Count;
+                    Loger.Log("BUMP_8_16");
+                    zip.Close();
+                    Loger.Log("BUMP_8_17");
+                }
+                
+
+                Loger.Log("BUMP_8_18");
                 Loger.Log("BUMP_8_19");
                 using (ZipInputStream zipStream = new ZipInputStream(File.OpenRead(zipPath)))
                 {
@@ -268,6 +280,12 @@ namespace Launcher
                     {
                         string filePath = rootDir + "\\" + Path.GetDirectoryName(entry.Name);
                         string fileName = Path.GetFileName(entry.Name);
+
+                        // Keep every entry inside the install folder
+                        if (Array.IndexOf(entry.Name.Split('/', '\\'), "..") >= 0)
+                        {
+                            throw new InvalidNameException("Parent traversal in entry: " + entry.Name);
+                        }
 
                         // Create directory if it doesn't exist
                         Directory.CreateDirectory(filePath);
@@ -312,7 +330,7 @@ namespace Launcher
                                     Application.Restart();
                                 }
                                 Application.Exit();
-                                return;
+                                return false;
                             }
 
                             count++;
@@ -335,7 +353,7 @@ namespace Launcher
                 string title = lang == "ko" ? "에러" : "Error";
                 MessageBox.Show(msg, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Application.Restart();
-                return;
+                return false;
             }
 
             Loger.Log("BUMP_8_33");
@@ -346,9 +364,10 @@ namespace Launcher
             Progress(1.0f);
 
             Loger.Log("BUMP_8_35");
+            return true;
         }
 
-        private async Task DownloadFileWithProgressAsync(Uri url, string filePath, Action<float> progressCallback, CancellationToken token)
+        private async Task<bool> DownloadFileWithProgressAsync(Uri url, string filePath, Action<float> progressCallback, CancellationToken token)
         {
             try
             {
@@ -395,8 +414,10 @@ namespace Launcher
             {
                 Loger.Log("[ERROR] 다운로드 실패: " + e.Message);
                 OnDownloadCompleted(this, new AsyncCompletedEventArgs(e, false, null));
+                return false;
             }
             Loger.Log("BUMP_8_10_10");
+            return true;
         }
 
         private async Task MonitorTimeout()

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 // Each test runs a fresh copy of the built launcher under mono on the X display,
@@ -81,6 +82,22 @@ public class LauncherTests : IDisposable
                 Thread.Sleep(100);
             }
         }
+    }
+
+    // Answers one request on port 8081 with the reply given.
+    private static Task<TcpClient> Answer(byte[] reply)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 8081);
+        listener.Start();
+        return Task.Run(() =>
+        {
+            TcpClient client = listener.AcceptTcpClient();
+            listener.Stop();
+            NetworkStream stream = client.GetStream();
+            stream.Read(new byte[4096], 0, 4096);
+            stream.Write(reply, 0, reply.Length);
+            return client;
+        });
     }
 
     private string Requests()
@@ -158,6 +175,17 @@ public class LauncherTests : IDisposable
         Assert.Contains("GET /client.zip", Requests());
         Assert.True(File.Exists(Bin("patcher/Patcher.exe")));
         Assert.Equal(data, File.ReadAllText(Bin("version.json")));
+
+        // a running client keeps its file locked: [No] quits and keeps the old version
+        File.Delete(Bin("VALTAVO.exe"));
+        File.Copy("/bin/sleep", Bin("VALTAVO.exe"));
+        File.WriteAllText(Bin("version.json"), Data(0, 1, 1));
+        Process running = Process.Start(new ProcessStartInfo(Bin("VALTAVO.exe"), "60") { UseShellExecute = false });
+        Start();
+        Press("File Access Error", "Tab Return");
+        Finish();
+        running.Kill();
+        Assert.Equal(Data(0, 1, 1), File.ReadAllText(Bin("version.json")));
     }
 
     [Fact]
@@ -174,9 +202,13 @@ public class LauncherTests : IDisposable
     public void ServerNoticeShowsAndQuits()
     {
         Serve(Data(3, 1, 1));
+        Install(Data(0, 1, 1));
         Start();
         Press("Notice", "Return");
-        Finish();
+        Assert.DoesNotContain("started", Finish());
+        Assert.Equal(Data(0, 1, 1), File.ReadAllText(Bin("version.json")));
+        // it goes no further than the check: no client step (BUMP_8) is logged
+        Assert.DoesNotContain("BUMP_8", File.ReadAllText(Path.Combine(dir, "launcher.log")));
     }
 
     [Fact]
@@ -186,22 +218,45 @@ public class LauncherTests : IDisposable
         Start();
         Press("Download Error", "Tab Return");
         Assert.DoesNotContain("started", Finish());
+        // nor does it open the zip (BUMP_8_14) that it did not get
+        Assert.DoesNotContain("BUMP_8_14", File.ReadAllText(Path.Combine(dir, "launcher.log")));
+    }
+
+    [Fact]
+    public void BadZipShowsErrorAndRecordsNothing()
+    {
+        var zip = new MemoryStream();
+        using (var stream = new ZipOutputStream(zip))
+        {
+            stream.PutNextEntry(new ZipEntry("../outside.txt"));
+        }
+        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + zip.ToArray().Length + "\r\n\r\n");
+        Answer(head.Concat(zip.ToArray()).ToArray());
+        // not a zip, and a zip whose entry points out of bin
+        foreach (string uri in new[] { "http://localhost:8080/version.json", "http://localhost:8081/client.zip" })
+        {
+            Serve(Data(0, 1, 1, uri));
+            Start();
+            string id = Xdotool("search --sync --onlyvisible --name ^Error$");
+            Assert.NotEqual("", id);
+            // the launcher restarts; the new one gets the server's notice
+            server.Kill();
+            server.WaitForExit();
+            Serve(Data(3, 1, 1));
+            Xdotool("key --window " + id + " Return");
+            Press("Notice", "Return");
+            Assert.DoesNotContain("started", Finish());
+            Assert.False(File.Exists(Bin("version.json")));
+            server.Kill();
+            server.WaitForExit();
+        }
+        Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
     }
 
     [Fact]
     public void StalledDownloadWarnsOnceAndNoKeepsWaiting()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 8081);
-        listener.Start();
-        Task<TcpClient> stalled = Task.Run(() =>
-        {
-            TcpClient client = listener.AcceptTcpClient();
-            NetworkStream stream = client.GetStream();
-            stream.Read(new byte[4096], 0, 4096);
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n0123456789");
-            stream.Write(head, 0, head.Length);
-            return client;
-        });
+        Task<TcpClient> stalled = Answer(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n0123456789"));
         Serve(Data(0, 1, 1, "http://localhost:8081/client.zip"));
         var watch = Stopwatch.StartNew();
         Start();
@@ -211,6 +266,5 @@ public class LauncherTests : IDisposable
         Thread.Sleep(10000);
         Assert.Equal("", Xdotool("search --onlyvisible --name Warning"));
         Assert.True(stalled.IsCompleted);
-        listener.Stop();
     }
 }

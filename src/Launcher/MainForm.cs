@@ -84,7 +84,7 @@ namespace Launcher
 
         private void OnDownloadProgress(object sender, DownloadProgressChangedEventArgs args)
         {
-            float progress = (float)args.ProgressPercentage / 100.0f;
+            float progress = args.ProgressPercentage / 100.0f;
             Progress(progress);
         }
 
@@ -334,7 +334,7 @@ namespace Launcher
                             }
 
                             count++;
-                            var rate = (float)(((float)count) / num);
+                            var rate = (float)count / num;
                             Loger.Log(string.Format("{0} / {1}", count, num));
                             Progress(rate);
                         }
